@@ -77,14 +77,12 @@ sealed class Machine : IDisposable
         return process.ExitCode;
     }
 
-    public string? Reg(string key, string value)
-    {
-        string file = Path.Combine(RegistryRoot, "hkey_local_machine", key.ToLowerInvariant().Replace('\\', '/'), value.ToLowerInvariant());
-        return File.Exists(file) ? File.ReadAllText(file) : null;
-    }
+    string RegFile(string key, string value) =>
+        Path.Combine(RegistryRoot, "hkey_local_machine", key.ToLowerInvariant().Replace('\\', '/'), value.ToLowerInvariant());
 
-    public void SetReg(string key, string value, string text) =>
-        File.WriteAllText(Path.Combine(RegistryRoot, "hkey_local_machine", key.ToLowerInvariant().Replace('\\', '/'), value.ToLowerInvariant()), text);
+    public string? Reg(string key, string value) => File.Exists(RegFile(key, value)) ? File.ReadAllText(RegFile(key, value)) : null;
+
+    public void SetReg(string key, string value, string text) => File.WriteAllText(RegFile(key, value), text);
 
     public bool RegistryWritten => Directory.Exists(RegistryRoot);
 
