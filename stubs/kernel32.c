@@ -34,7 +34,6 @@ static char *narrow(const WCHAR *s)
 int GetPrivateProfileStringW(const WCHAR *lpAppName, const WCHAR *lpKeyName, const WCHAR *lpDefault,
                              WCHAR *lpReturnedString, int nSize, const WCHAR *lpFileName)
 {
-    static const WCHAR empty[1] = {0};
     char *file = narrow(lpFileName), *section = narrow(lpAppName), *key = narrow(lpKeyName);
     char *p, *entry = malloc(strlen(section) + strlen(key) + 2);
     const char *value = NULL;
@@ -51,13 +50,11 @@ int GetPrivateProfileStringW(const WCHAR *lpAppName, const WCHAR *lpKeyName, con
     }
     if (value)
         copied = convert("UTF-16LE", "UTF-8", value, strlen(value), (char *)lpReturnedString, (nSize - 1) * 2) / 2;
-    else {
-        const WCHAR *def = lpDefault ? lpDefault : empty;
-        while (copied < nSize - 1 && def[copied]) {
-            lpReturnedString[copied] = def[copied];
+    else
+        while (copied < nSize - 1 && lpDefault[copied]) {
+            lpReturnedString[copied] = lpDefault[copied];
             copied++;
         }
-    }
     lpReturnedString[copied] = 0;
     if (ini)
         iniparser_freedict(ini);
