@@ -83,13 +83,16 @@ public class InstallTests
     }
 
     [Theory]
-    [InlineData("001")]
-    [InlineData("002")]
-    public void RefreshKeepsInstallAndLeavesStoppedAppStopped(string part)
+    [InlineData("001", "1.2.4")]
+    [InlineData("002", "1.2.4")]
+    // A recorded version with a two-digit part and no third one: 1.10 is 200, newer than 124.
+    [InlineData("001", "1.10")]
+    [InlineData("002", "1.10")]
+    public void RefreshKeepsInstallAndLeavesStoppedAppStopped(string part, string installed_version)
     {
         using var machine = new Machine(part);
         machine.BatSys(BatSys);
-        machine.InstallDirectly(machine.Package("124", "1.2.4"));
+        machine.InstallDirectly(machine.Package("124", installed_version));
         machine.SetReg(Machine.ProductKey, "Startup", "1");
         // A value that only this install holds: a reinstall would remove it.
         machine.SetReg(Machine.ProductKey, "Marker", "kept");

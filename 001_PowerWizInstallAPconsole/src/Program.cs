@@ -60,9 +60,9 @@ namespace PowerWiz_Install_AP_console
         {
             StringBuilder temp = new StringBuilder(255);
             // Returns the number of characters copied into temp. With an empty default it is 0
-            // only when the section or key "Movie" is absent or holds an empty value. The relative
-            // path resolves against the working directory, not the executable's folder.
-            int i = GetPrivateProfileString(p_section, "Movie", "", temp, 255, ".\\bat.sys");
+            // only when the section or key "Movie" is absent or holds an empty value. bat.sys is
+            // read from the executable's folder, as my_setup copies it from there.
+            int i = GetPrivateProfileString(p_section, "Movie", "", temp, 255, Application.StartupPath + "\\bat.sys");
 
             if (i > 0)
             {
@@ -113,7 +113,7 @@ namespace PowerWiz_Install_AP_console
 
                     // The Startup value is read before uninstalling, because the uninstall can
                     // remove this key. The value is written back further down, once the reinstall
-                    // has recreated the path.
+                    // has recreated the path, unless it was missing ("-999").
                     str_tmp = my_GeRegtValue();
                     if (My_check_msi_version(str_msi_filename))
                     {
@@ -145,7 +145,7 @@ namespace PowerWiz_Install_AP_console
                     try
                     {
                         File.Copy(m_path + "\\" + "bat.sys", m_reg_path + "bat.sys", true);
-                        if (i_AP_Install == 1)
+                        if ((i_AP_Install == 1) && (str_tmp != "-999"))
                         {
                             my_setRegValue(str_tmp);
                         }
@@ -158,8 +158,12 @@ namespace PowerWiz_Install_AP_console
                             Process.Start(m_reg_path + "PowerWiz.exe");
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        // A failure, such as a failed copy of bat.sys, skips the steps after it. It is
+                        // reported, and the exit code is 1.
+                        Console.Error.WriteLine(ex.Message);
+                        Environment.ExitCode = 1;
                     }
                 }
 
@@ -298,10 +302,11 @@ namespace PowerWiz_Install_AP_console
             if (str_current_version == null)
                 str_current_version = "1.0.0";
 
-            // This reads single digits at offsets 0, 2 and 4, so only an "x.y.z" version with one
-            // digit per part maps correctly. For example, "1.2.3" becomes 123. A shorter string or
-            // a non-digit throws here, and nothing in this method catches it.
-            int_current_version = (int.Parse(str_current_version.Substring(0, 1)) * 100) + (int.Parse(str_current_version.Substring(2, 1)) * 10) + int.Parse(str_current_version.Substring(4, 1));
+            // This reads the parts between the dots as x * 100 + y * 10 + z, a missing part as 0.
+            // For example, "1.2.3" becomes 123 and "1.10" becomes 200. A part that is not a number
+            // throws here, and nothing in this method catches it.
+            string[] str_version_parts = (str_current_version + ".0.0").Split('.');
+            int_current_version = (int.Parse(str_version_parts[0]) * 100) + (int.Parse(str_version_parts[1]) * 10) + int.Parse(str_version_parts[2]);
 
             // The msi file name must be a plain integer on the same scale as the registry value.
             // For example, "124.msi" gives 124, which is newer than "1.2.3" (123).
@@ -501,8 +506,8 @@ namespace PowerWiz_Install_AP_console
             string subKey;
             StringBuilder temp = new StringBuilder(256);
             // The "xxx" default marks a missing [main] v entry, in which case nothing is written.
-            // This relative path resolves against the working directory.
-            GetPrivateProfileString("main", "v", "xxx", temp, 256, ".\\bat.sys");
+            // This reads the bat.sys that was just copied into the install folder.
+            GetPrivateProfileString("main", "v", "xxx", temp, 256, m_reg_path + "bat.sys");
             string str_version = temp.ToString();
 
             if (str_version != "xxx")

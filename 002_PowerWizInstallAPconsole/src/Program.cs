@@ -85,15 +85,19 @@ namespace PowerWiz_Install_AP_console
                         try
                             {
                                 // The copy overwrites any existing bat.sys; if it fails, the
-                                // registry updates and the restart below are skipped.
+                                // registry updates and the restart below are skipped, and the
+                                // error is reported. A Startup value that was missing ("-999")
+                                // is not written back.
                                 System.IO.File.Copy(my_path + "\\bat.sys", m_reg_path + "bat.sys", true);
 
-                                if (my_toolbar == 1) my_setRegValue(str_get_reg_value);
+                                if (my_toolbar == 1 && str_get_reg_value != "-999") my_setRegValue(str_get_reg_value);
                                 my_update_registry_version_by_bat_file();
                                 if (my_run_powerwiz == 1) System.Diagnostics.Process.Start(m_reg_path + "PowerWiz.exe");
       }
-                            catch
+                            catch (Exception ex)
                             {
+                                Console.Error.WriteLine(ex.Message);
+                                Environment.ExitCode = 1;
                             }
                         }
 
@@ -201,10 +205,10 @@ namespace PowerWiz_Install_AP_console
             mypg_version = (string)Microsoft.Win32.Registry.GetValue(REG_PATH, REG_KEY_PATH, "1.0.0");
             if (mypg_version == null) mypg_version = "1.0.0";
 
-            // Reads one character at each of offsets 0, 2 and 4, so "1.2.3" becomes 123; a value
-            // with any multi-digit part, such as "1.10.0", is read wrongly, and one shorter than
-            // five characters throws.
-            my_regestry_val = int.Parse(mypg_version.Substring(0, 1)) * 100 + int.Parse(mypg_version.Substring(2, 1)) * 10 + int.Parse(mypg_version.Substring(4, 1));
+            // Reads the parts between the dots as x * 100 + y * 10 + z, a missing part as 0, so
+            // "1.2.3" becomes 123 and "1.10" becomes 200.
+            string[] my_version_parts = (mypg_version + ".0.0").Split('.');
+            my_regestry_val = int.Parse(my_version_parts[0]) * 100 + int.Parse(my_version_parts[1]) * 10 + int.Parse(my_version_parts[2]);
 
             // The package file name must be a plain integer on the same scale as the registry
             // value, for example 124.msi beats registry 1.2.3 (123).
@@ -381,10 +385,8 @@ namespace PowerWiz_Install_AP_console
             string myversion = "";
             StringBuilder sb = new StringBuilder(256);
 
-            // The relative path resolves against the current working directory, not the startup
-            // folder, so the bat.sys copied beside PowerWiz.exe is read only when those folders
-            // coincide.
-            GetPrivateProfileString("main", "v", "xxx", sb, 256, @".\bat.sys");
+            // This reads the bat.sys that was just copied beside PowerWiz.exe.
+            GetPrivateProfileString("main", "v", "xxx", sb, 256, m_reg_path + "bat.sys");
 
             string my_ver = sb.ToString();
 
