@@ -114,7 +114,7 @@ namespace PowerWiz_Install_AP_console
                     // The Startup value is read before uninstalling, because the uninstall can
                     // remove this key. The value is written back further down, once the reinstall
                     // has recreated the path, unless it was missing ("-999").
-                    str_tmp = my_GeRegtValue();
+                    str_tmp = my_GetRegValue();
                     if (My_check_msi_version(str_msi_filename))
                     {
                         My_uninstall();
@@ -492,7 +492,7 @@ namespace PowerWiz_Install_AP_console
             
         }
 
-        static string my_GeRegtValue()
+        static string my_GetRegValue()
         {
             string keypath1 = @"HKEY_LOCAL_MACHINE\SOFTWARE\BRIVERIA\PowerWiz";
 

@@ -54,7 +54,7 @@ namespace PowerWiz_Install_AP_console
                     else my_run_powerwiz = 0;
                     // This is read before uninstalling because uninstalling removes the key that
                     // holds the Startup setting.
-                    str_get_reg_value = my_GeRegtValue();
+                    str_get_reg_value = my_GetRegValue();
 
                     if (My_check_msi_version(new_msi_filename))
                     {
@@ -371,7 +371,7 @@ namespace PowerWiz_Install_AP_console
             }
         }
 
-        private static string my_GeRegtValue()
+        private static string my_GetRegValue()
         {
             string REG_PROGRAM_NAME = @"HKEY_LOCAL_MACHINE\SOFTWARE\BRIVERIA\PowerWiz";
             string result;
