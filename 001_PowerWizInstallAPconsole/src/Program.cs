@@ -32,7 +32,7 @@ namespace PowerWiz_Install_AP_console
         {
             string str_buf;
             str_buf = my_get_bios_model_name();
-            if (my_modle_cmp(str_buf))
+            if (my_model_cmp(str_buf))
             {
                 my_setup();
             }
@@ -56,7 +56,7 @@ namespace PowerWiz_Install_AP_console
             return str_buf;
         }
 
-        static bool my_modle_cmp(string p_section)
+        static bool my_model_cmp(string p_section)
         {
             StringBuilder temp = new StringBuilder(255);
             // Returns the number of characters copied into temp. With an empty default it is 0
