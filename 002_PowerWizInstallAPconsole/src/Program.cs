@@ -109,7 +109,7 @@ namespace PowerWiz_Install_AP_console
 
         private static bool My_FileCopy_Wait(int p_preTime, int p_int_timeOut, string str_FilePath)
         {
-            int cunt = 0;
+            int count = 0;
             long fileLength = 0;
             int flag = 0;
 
@@ -128,9 +128,9 @@ namespace PowerWiz_Install_AP_console
                         flag = 1;
                 }
 
-                cunt++;
+                count++;
                 // With 20 ms polls and a limit of 20, this gives up after 21 polls, about 420 ms.
-                if (cunt > p_int_timeOut)
+                if (count > p_int_timeOut)
                     break;
             }
 
@@ -142,7 +142,7 @@ namespace PowerWiz_Install_AP_console
 
         private static bool My_registry_Wait(int p_preTime, int p_int_timeOut)
         {
-            int cunt = 0;
+            int count = 0;
             int flag = 0;
             string REG_PROGRAM_NAME = "";
             string REG_KEY_PROGRAM_NAME = "";
@@ -170,12 +170,12 @@ namespace PowerWiz_Install_AP_console
 
                 // The counter is checked before it is incremented, so up to p_int_timeOut + 2
                 // polls run; with 100 and 100 that is about 10 seconds.
-                if (cunt > p_int_timeOut)
+                if (count > p_int_timeOut)
                 {
                     m_reg_path = "";
                     break;
                 }
-                cunt++;
+                count++;
             }
 
             if (flag == 1)
@@ -187,7 +187,7 @@ namespace PowerWiz_Install_AP_console
         private static bool My_check_msi_version(string p_msi_filename)
         {
             int my_msi_val;
-            int my_regestry_val;
+            int my_registry_val;
             string REG_PATH = "";
             string REG_KEY_PATH = "";
             string mypg_path = "";
@@ -208,13 +208,13 @@ namespace PowerWiz_Install_AP_console
             // Reads the parts between the dots as x * 100 + y * 10 + z, a missing part as 0, so
             // "1.2.3" becomes 123 and "1.10" becomes 200.
             string[] my_version_parts = (mypg_version + ".0.0").Split('.');
-            my_regestry_val = int.Parse(my_version_parts[0]) * 100 + int.Parse(my_version_parts[1]) * 10 + int.Parse(my_version_parts[2]);
+            my_registry_val = int.Parse(my_version_parts[0]) * 100 + int.Parse(my_version_parts[1]) * 10 + int.Parse(my_version_parts[2]);
 
             // The package file name must be a plain integer on the same scale as the registry
             // value, for example 124.msi beats registry 1.2.3 (123).
             my_msi_val = int.Parse(Path.GetFileNameWithoutExtension(p_msi_filename));
 
-            if (my_msi_val > my_regestry_val)
+            if (my_msi_val > my_registry_val)
                 return true;
             else
                 return false;
@@ -280,7 +280,7 @@ namespace PowerWiz_Install_AP_console
 
         private static bool My_uninstall_check(int p_preTime, int p_int_timeOut)
         {
-            int cunt = 0;
+            int count = 0;
             int flag = 0;
             string REG_PROGRAM_NAME = "";
             string REG_KEY_PROGRAM_NAME = "";
@@ -307,12 +307,12 @@ namespace PowerWiz_Install_AP_console
                     m_reg_path = mypg_name;
                 }
 
-                if (cunt > p_int_timeOut)
+                if (count > p_int_timeOut)
                 {
                     m_reg_path = "";
                     break;
                 }
-                cunt++;
+                count++;
             }
 
             if (flag == 1)
