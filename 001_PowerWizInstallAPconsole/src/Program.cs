@@ -325,9 +325,9 @@ namespace PowerWiz_Install_AP_console
 
         static bool My_stopAP_exe()
         {
-            Process[] localByName = Process.GetProcesses();
+            Process[] processes = Process.GetProcesses();
 
-            foreach (Process p in localByName)
+            foreach (Process p in processes)
             {
                 if (p.ProcessName == "PowerWiz")
                 {
@@ -444,12 +444,12 @@ namespace PowerWiz_Install_AP_console
             try
             {
                 string m_path = Application.StartupPath;
-                Process firefoxInstallOp = new Process();
-                firefoxInstallOp.StartInfo.LoadUserProfile = true;
-                firefoxInstallOp.StartInfo.UseShellExecute = true;
-                firefoxInstallOp.StartInfo.FileName = m_path + @"\" + p_filename;
-                firefoxInstallOp.StartInfo.Arguments = string.Format(@"/qn /norestart");
-                firefoxInstallOp.Start();
+                Process msiInstallOp = new Process();
+                msiInstallOp.StartInfo.LoadUserProfile = true;
+                msiInstallOp.StartInfo.UseShellExecute = true;
+                msiInstallOp.StartInfo.FileName = m_path + @"\" + p_filename;
+                msiInstallOp.StartInfo.Arguments = string.Format(@"/qn /norestart");
+                msiInstallOp.Start();
             }
             catch
             {
