@@ -448,7 +448,7 @@ namespace PowerWiz_Install_AP_console
                 msiInstallOp.StartInfo.LoadUserProfile = true;
                 msiInstallOp.StartInfo.UseShellExecute = true;
                 msiInstallOp.StartInfo.FileName = m_path + @"\" + p_filename;
-                msiInstallOp.StartInfo.Arguments = string.Format(@"/qn /norestart");
+                msiInstallOp.StartInfo.Arguments = @"/qn /norestart";
                 msiInstallOp.Start();
             }
             catch

@@ -334,7 +334,7 @@ namespace PowerWiz_Install_AP_console
                 process.StartInfo.FileName = my_path + "\\" + p_filename;
                 // UseShellExecute lets the .msi be opened by its file association, and the
                 // arguments are passed on for a silent install without reboot.
-                process.StartInfo.Arguments = String.Format("/qn /norestart");
+                process.StartInfo.Arguments = "/qn /norestart";
                 process.Start();
             }
             catch
