@@ -119,9 +119,8 @@ namespace PowerWiz_Install_AP_console
                 if (System.IO.File.Exists(str_FilePath))
                 {
                     FileInfo fInfo = new FileInfo(str_FilePath);
-                    // The file counts as ready only once its length stops growing between two
-                    // polls; an empty file never grows, so it needs two existing-file polls to
-                    // pass.
+                    // The file counts as ready once its length stops growing between two polls;
+                    // an empty file counts as ready at the first poll that finds it.
                     if (fileLength < fInfo.Length)
                         fileLength = fInfo.Length;
                     else
@@ -129,7 +128,7 @@ namespace PowerWiz_Install_AP_console
                 }
 
                 count++;
-                // With 20 ms polls and a limit of 20, this gives up after 21 polls, about 420 ms.
+                // With 20 ms polls and a limit of 100, this gives up after 101 polls, about 2 s.
                 if (count > p_int_timeOut)
                     break;
             }
