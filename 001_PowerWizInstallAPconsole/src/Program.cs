@@ -3,11 +3,9 @@ using System.Text;
 using System.IO;
 using System.Diagnostics;
 using Microsoft.Win32;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
 
 namespace PowerWiz_Install_AP_console
 {
