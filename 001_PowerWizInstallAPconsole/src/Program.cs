@@ -28,9 +28,7 @@ namespace PowerWiz_Install_AP_console
 #region "Private Function"
         static void Main(string[] args)
         {
-            string str_buf;
-            str_buf = my_get_bios_model_name();
-            if (my_model_cmp(str_buf))
+            if (my_model_cmp(my_get_bios_model_name()))
             {
                 my_setup();
             }
@@ -39,7 +37,6 @@ namespace PowerWiz_Install_AP_console
 
         static string my_get_bios_model_name()
         {
-            string str_buf="";
             SYS_INFO sys_info_buf = new SYS_INFO();
             Sys_GetInformation(ref sys_info_buf);
 
@@ -50,8 +47,7 @@ namespace PowerWiz_Install_AP_console
             Buffer.BlockCopy(sys_info_buf.wszModelName, 0, str_padded_bytes, 0, str_padded_bytes.Length);
             // The returned name keeps any trailing NUL characters. It is used as an INI section
             // name, and the Win32 API reads that string only up to its first NUL.
-            str_buf = Encoding.Unicode.GetString(str_padded_bytes);
-            return str_buf;
+            return Encoding.Unicode.GetString(str_padded_bytes);
         }
 
         static bool my_model_cmp(string p_section)
@@ -494,8 +490,7 @@ namespace PowerWiz_Install_AP_console
         {
             string keypath1 = @"HKEY_LOCAL_MACHINE\SOFTWARE\BRIVERIA\PowerWiz";
 
-           string str_buf = (string)Microsoft.Win32.Registry.GetValue(keypath1, "Startup", "-999");
-           return str_buf;
+           return (string)Microsoft.Win32.Registry.GetValue(keypath1, "Startup", "-999");
         }
 
         static void my_update_registry_version_by_bat_file()

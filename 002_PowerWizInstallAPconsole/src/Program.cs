@@ -373,9 +373,7 @@ namespace PowerWiz_Install_AP_console
         private static string my_GetRegValue()
         {
             string REG_PROGRAM_NAME = @"HKEY_LOCAL_MACHINE\SOFTWARE\BRIVERIA\PowerWiz";
-            string result;
-            result = (string)Microsoft.Win32.Registry.GetValue(REG_PROGRAM_NAME, "Startup", "-999");
-            return result;
+            return (string)Microsoft.Win32.Registry.GetValue(REG_PROGRAM_NAME, "Startup", "-999");
         }
 
         private static void my_update_registry_version_by_bat_file()
