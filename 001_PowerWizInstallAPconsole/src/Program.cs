@@ -534,8 +534,7 @@ namespace PowerWiz_Install_AP_console
     }
 }
 
-// Create our C# structure
-// Note the MarshalAs attributes
+// The system information that AsBatInfo.dll's Sys_GetInformation fills in.
 [StructLayout(LayoutKind.Sequential)]
 public struct SYS_INFO
 {
